@@ -81,26 +81,29 @@ namespace IXVEVO.SSF.Controllers.IdfClient
 				// scanned once.
 				foreach (var instance in idfClientParams.ProductInstances.Select(p => p.ToString().ToLower()).Distinct())
 				{
-					// A handler pair is added on each pass, so every event reaches all handlers
-					// subscribed so far. Lookups by e.TaskId.ToString() assume the task id equals
-					// the lowercased instance key.
+					// A handler pair is added on each pass and every event reaches all of them, so
+					// each pair acts only on the events whose TaskId is its own instance, the
+					// lowercased instance key of asyncList.
 					controller.FindSolutionDocumentsProgressChanged += (sender, e) =>
 					{
-						asyncList[e.TaskId.ToString()].Progress = e.ProgressPercentage;
-						OnFindSolutionDocumentsProgressChanged(sender, e, instance, asyncList.Values.ToList());
+						if (e.TaskId.ToString() == instance)
+						{
+							asyncList[e.TaskId.ToString()].Progress = e.ProgressPercentage;
+							OnFindSolutionDocumentsProgressChanged(sender, e, instance, asyncList.Values.ToList());
+						}
 					};
 					controller.FindSolutionDocumentsCompleted += (sender, e) =>
 					{
-						// The Complete flag lets only the first handler that runs for a task
-						// record a result and set its event; later handlers for that task skip.
-						if (!asyncList[e.TaskId.ToString()].Complete)
+						// The Complete flag records a task's result and sets its event only once.
+						if (e.TaskId.ToString() == instance && !asyncList[e.TaskId.ToString()].Complete)
 						{
 							checkedResult.Add(new IdfCheckedResult(instance, e.FoundDocuments));
-							// Set returns true on success, so Complete becomes true once the event
-							// is signalled.
-							asyncList[e.TaskId.ToString()].Complete = asyncList[e.TaskId.ToString()].ManualReset.Set();
 							asyncList[e.TaskId.ToString()].Progress = 100;
 							OnFindSolutionDocumentsCompleted(sender, e, instance, asyncList.Values.ToList());
+							// Signalled after the callback, so FindSolutions returns only once every
+							// completion has been reported; Set returns true on success, so Complete
+							// becomes true once the event is signalled.
+							asyncList[e.TaskId.ToString()].Complete = asyncList[e.TaskId.ToString()].ManualReset.Set();
 						}
 					};
 					// The entry is added and the handlers attached before the search starts, so
