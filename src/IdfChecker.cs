@@ -116,6 +116,10 @@ namespace IXVEVO.SSF.Controllers.IdfClient
 				// Blocks until every instance's event is set; WaitHandle.WaitAll accepts at most
 				// 64 handles.
 				WaitHandle.WaitAll(asyncList.Values.Select(mr => mr.ManualReset).ToArray());
+				foreach (var asyncDocument in asyncList.Values)
+				{
+					asyncDocument.ManualReset.Dispose();
+				}
 			}
 			else
 			{
@@ -164,7 +168,7 @@ namespace IXVEVO.SSF.Controllers.IdfClient
 					},
 				};
 				var totalPage = CalculateProgress(asyncDocuments);
-				_callback(totalPage, DateTime.Now, result);
+				_callback(totalPage, DateTime.UtcNow, result);
 			}
 			catch (Exception ex)
 			{
@@ -197,7 +201,7 @@ namespace IXVEVO.SSF.Controllers.IdfClient
 
 				};
 				var totalPage = CalculateProgress(asyncDocuments);
-				_callback(totalPage, DateTime.Now, result);
+				_callback(totalPage, DateTime.UtcNow, result);
 			}
 			catch (Exception ex)
 			{

@@ -95,9 +95,11 @@ namespace IXVEVO.SSF.Controllers.IdfClient
 				completed = WaitHandle.WaitAny(waitHandles.ToArray(), Param.Timeout * 1000, false);
 				if (completed != (int)WaitHandle.WaitTimeout)
 				{
-					// Each signalled return counts one task as finished, and the loop ends when
-					// the count reaches zero or a wait times out.
+					// Each signalled return counts one task as finished and drops its handle, so a
+					// handle that stays set is not counted again; the loop ends when the count
+					// reaches zero or a wait times out.
 					--numberOfTasks;
+					waitHandles.RemoveAt(completed);
 				}
 			}
 			while (numberOfTasks > 0 && completed != (int)WaitHandle.WaitTimeout);

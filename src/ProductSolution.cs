@@ -35,9 +35,10 @@ namespace IXVEVO.SSF.Controllers.IdfClient
 				if (solutions.TryGetValue("Sfs", out List<object> sfsChecked))
 				{
 					// OfType<object>() drops null entries, and each remaining entry goes through
-					// the reflection-based SfsResult(object) constructor.
+					// the reflection-based SfsResult(object) constructor; a list of dictionaries
+					// is built again by the dictionary constructor, which reads them by key.
 					SfsResult = sfsChecked.OfType<object>().Select(r => new SfsResult(r)).ToList();
-					if (SfsResult == null)
+					if (sfsChecked.OfType<Dictionary<string, object>>().Any())
 					{
 						SfsResult = sfsChecked.OfType<Dictionary<string, object>>().Select(r => new SfsResult(r)).ToList();
 					}
@@ -83,10 +84,10 @@ namespace IXVEVO.SSF.Controllers.IdfClient
 				{
 					var value = result.GetType().GetProperties().First(v => v.Name.Equals(property.Name, StringComparison.InvariantCultureIgnoreCase)).GetValue(result, null);
 					// Signature is built by the object overload of SetSignature because value is
-					// typed object here.
+					// typed object here; a null source Signature stays null.
 					if (property.Name.Equals("Signature", StringComparison.InvariantCultureIgnoreCase))
 					{
-						Signature = SetSignature(value);
+						Signature = (value == null) ? null : SetSignature(value);
 					}
 					else
 					{

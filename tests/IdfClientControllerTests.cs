@@ -24,7 +24,10 @@ namespace IXVEVO.SSF.Controllers.IdfClient.Tests
 			return new IdfClientController(query, _cache, null);
 		}
 
-		private ScanResult RunToEnd(string query)
+		/// <summary>
+		/// Waits for a result at 100 percent, and with lastInstance for that instance's own.
+		/// </summary>
+		private ScanResult RunToEnd(string query, string lastInstance = null)
 		{
 			var controller = NewController(query);
 			controller.Run();
@@ -32,7 +35,7 @@ namespace IXVEVO.SSF.Controllers.IdfClient.Tests
 			while (watch.Elapsed < TimeSpan.FromSeconds(20))
 			{
 				var result = _cache.Get(controller.Key);
-				if (result.Percentage == 100)
+				if (result.Percentage == 100 && (lastInstance == null || (result.Result as IdfResult)?.JsonResult.ProductInstance == lastInstance))
 				{
 					return result;
 				}
@@ -61,6 +64,14 @@ namespace IXVEVO.SSF.Controllers.IdfClient.Tests
 			var result = Assert.IsType<IdfResult>(RunToEnd(query).Result);
 
 			Assert.Equal(status, result.Status);
+		}
+
+		[Fact]
+		public void RunCancelsAStalledSearchAfterAnotherEnds()
+		{
+			var result = Assert.IsType<IdfResult>(RunToEnd("services=Sfs&productInstances=printer-a100-sn0001,hang&timeout=3", "hang").Result);
+
+			Assert.Equal("Timeout", result.Status);
 		}
 
 		[Fact]

@@ -85,7 +85,7 @@ namespace IdfSoftware.Controller
 
 		/// <summary>
 		/// Runs the same search on a background thread, raising progress and then completion; the
-		/// wait handle is signalled once when the search ends.
+		/// wait handle is set when the search ends and stays set.
 		/// </summary>
 		public IAsyncResult FindSolutionDocumentsAysnc(string productInstance)
 		{
@@ -176,7 +176,7 @@ namespace IdfSoftware.Controller
 
 		private class SearchTask : IAsyncResult
 		{
-			private readonly AutoResetEvent _done = new AutoResetEvent(false);
+			private readonly ManualResetEvent _done = new ManualResetEvent(false);
 
 			public SearchTask(string productInstance)
 			{
