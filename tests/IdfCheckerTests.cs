@@ -1,5 +1,5 @@
 /*
- * Jobs 4 and 5: IdfChecker.FindSolutions without and with a callback, against the stand-in's data.
+ * IdfChecker.FindSolutions without and with a callback, against the stand-in's data.
  */
 using IXVEVO.SSF.Common;
 using System;

@@ -1,5 +1,5 @@
 /*
- * Job 1 and 3: web scan requests through IdfClientController with the in-memory cache and the
+ * Web scan requests through IdfClientController with the in-memory cache and the
  * stand-in controller, and the controller's version.
  */
 using IXVEVO.SSF.Common;

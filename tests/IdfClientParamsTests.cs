@@ -1,5 +1,5 @@
 /*
- * Job 2, the cache key, and how Controller fills IdfClientParams from a query string.
+ * The cache key, and how Controller fills IdfClientParams from a query string.
  */
 using IXVEVO.SSF.Common;
 using System;

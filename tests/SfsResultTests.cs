@@ -1,5 +1,5 @@
 /*
- * Job 6: an SfsResult built from a dictionary of named values, and the Sfs list of an
+ * An SfsResult built from a dictionary of named values, and the Sfs list of an
  * IdfCheckedResult built from dictionaries or from documents without a signature.
  */
 using IdfSoftware.Controller;
