@@ -56,14 +56,14 @@ namespace IXVEVO.SSF.Controllers.IdfClient
 		/// Writes the entry assembly name, this assembly name and the product version to the debug
 		/// log, only in debug mode.
 		/// </summary>
-		private void logIni()
+		private void LogProductInfo()
 		{
 			if (DebugLog.IsDebug)
 			{
 				DebugLog.LogWithProductInfo(
 					Assembly.GetEntryAssembly().GetName().Name,
 					Assembly.GetExecutingAssembly().GetName().Name,
-					Application.ProductVersion.ToString(),
+					Application.ProductVersion,
 					true
 				);
 			}
@@ -74,7 +74,7 @@ namespace IXVEVO.SSF.Controllers.IdfClient
 			var controller = new IdfSoftware.Controller.IdfController(_uri, idfClientParams.Services, _harvesterTemplateService, _optOut, _justDownloadLedm, _getCancelFlag);			
 			var asyncList = new Dictionary<string, AsyncDocument>();
 			var checkedResult = new List<IdfCheckedResult>();
-			logIni();
+			LogProductInfo();
 			if (_asyncCall)
 			{
 				// Instances are lowercased before Distinct, so names that differ only by case are
@@ -167,8 +167,8 @@ namespace IXVEVO.SSF.Controllers.IdfClient
 						Solutions = args.FoundDocuments
 					},
 				};
-				var totalPage = CalculateProgress(asyncDocuments);
-				_callback(totalPage, DateTime.UtcNow, result);
+				var progress = CalculateProgress(asyncDocuments);
+				_callback(progress, DateTime.UtcNow, result);
 			}
 			catch (Exception ex)
 			{
@@ -200,8 +200,8 @@ namespace IXVEVO.SSF.Controllers.IdfClient
 					}
 
 				};
-				var totalPage = CalculateProgress(asyncDocuments);
-				_callback(totalPage, DateTime.UtcNow, result);
+				var progress = CalculateProgress(asyncDocuments);
+				_callback(progress, DateTime.UtcNow, result);
 			}
 			catch (Exception ex)
 			{
@@ -219,8 +219,7 @@ namespace IXVEVO.SSF.Controllers.IdfClient
 		/// </summary>
 		private int CalculateProgress(List<AsyncDocument> asyncDocuments)
 		{
-			var count = asyncDocuments.Count;
-			return (asyncDocuments.Sum(d => d.Progress) / count);
+			return asyncDocuments.Sum(d => d.Progress) / asyncDocuments.Count;
 		}
 	}
 }

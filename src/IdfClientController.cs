@@ -93,7 +93,7 @@ namespace IXVEVO.SSF.Controllers.IdfClient
 				// Each WaitAny waits up to Timeout seconds, e.g. 100 gives 100000 ms; the limit
 				// applies to each wait, not to the whole scan.
 				completed = WaitHandle.WaitAny(waitHandles.ToArray(), Param.Timeout * 1000, false);
-				if (completed != (int)WaitHandle.WaitTimeout)
+				if (completed != WaitHandle.WaitTimeout)
 				{
 					// Each signalled return counts one task as finished and drops its handle, so a
 					// handle that stays set is not counted again; the loop ends when the count
@@ -102,11 +102,11 @@ namespace IXVEVO.SSF.Controllers.IdfClient
 					waitHandles.RemoveAt(completed);
 				}
 			}
-			while (numberOfTasks > 0 && completed != (int)WaitHandle.WaitTimeout);
+			while (numberOfTasks > 0 && completed != WaitHandle.WaitTimeout);
 
 			// On a timeout with tasks left, every instance is cancelled; the loop does not check
 			// which ones already finished.
-			if (completed == (int)WaitHandle.WaitTimeout && numberOfTasks > 0)
+			if (completed == WaitHandle.WaitTimeout && numberOfTasks > 0)
 			{
 				foreach (var productInstance in Param.ProductInstances)
 				{
